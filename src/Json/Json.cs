@@ -303,7 +303,7 @@ namespace Updater.Json
 
                     default:
                         var value = ParseByToken(nextToken);
-                        if (value is null && nextToken == Token.Null)
+                        if (value is null && nextToken != Token.Null)
                             return array;
 
                         array.Add(value);
