@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Updater.Compression;
 using Updater.HTTP;
@@ -53,7 +54,8 @@ namespace Updater.Tests
                 var data = (Dictionary<string, object>) JsonParser.ParseValue(json);
                 var progress = new List<int>();
                 Assert.True(await Download((string) data["download_url_x86"], zipTemp, progress));
-                Assert.Contains(100, progress);
+                // The progress events are posted apart from the completion, so they may come after it.
+                Assert.True(SpinWait.SpinUntil(() => { lock (progress) return progress.Contains(100); }, 5000));
 
                 using (var zip = ZipStorer.Open(zipTemp, FileAccess.Read))
                 {
