@@ -22,6 +22,7 @@ namespace Updater.Tests
         public void ParsesStringEscapes()
         {
             Assert.Equal("a\"b\\c/d\ne\tf", JsonParser.ParseValue("\"a\\\"b\\\\c\\/d\\ne\\tf\""));
+            Assert.Equal("caf\u00e9 A!", JsonParser.ParseValue("\"caf\\u00e9 \\u0041!\""));
         }
 
         [Fact]

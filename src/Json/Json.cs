@@ -391,6 +391,12 @@ namespace Updater.Json
                                 case 't':
                                     _builder.Append('\t');
                                     break;
+
+                                case 'u':
+                                    var hex = new char[4];
+                                    _reader.Read(hex, 0, 4);
+                                    _builder.Append((char)Convert.ToInt32(new string(hex), 16));
+                                    break;
                             }
 
                             break;
