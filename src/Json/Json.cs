@@ -417,7 +417,7 @@ namespace Updater.Json
         {
             var str = NextWord();
 
-            return str.IndexOf('.') == -1
+            return str.IndexOfAny(new[] { '.', 'e', 'E' }) == -1
                 ? (object)str.FastParseInt()
                 : str.FastParseDouble();
         }
