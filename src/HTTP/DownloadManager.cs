@@ -25,9 +25,10 @@ namespace Updater.HTTP
                 return;
             }
 
+            WebClientWithTimeout client = null;
             try
             {
-                var client = new WebClientWithTimeout
+                client = new WebClientWithTimeout
                 {
                     IsAutomaticDecompression = true,
                     IsDefaultCredentials = true
@@ -58,6 +59,7 @@ namespace Updater.HTTP
             }
             catch
             {
+                client?.Dispose();
                 finishedCallback(false);
             }
         }
