@@ -169,7 +169,7 @@ namespace Updater
                         }
 
                         if (urlObj is string url && !url.IsNullOrEmpty() &&
-                            url.StartsWith("http", StringComparison.OrdinalIgnoreCase))
+                            url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
                         {
 
                             DownloadManager.DownloadFileAsync(url, ZipTemp, ProgressChanged,
