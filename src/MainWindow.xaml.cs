@@ -179,10 +179,17 @@ namespace Updater
                                  {
                                      DownloadCompleted(path);
                                  }
+                                 else
+                                 {
+                                     CheckInvokeOnUI(() => { CurrentText.Text = "Update failed"; });
+                                 }
                              });
+                            return;
                         }
                     }
                 }
+
+                CheckInvokeOnUI(() => { CurrentText.Text = "Update failed"; });
             });
         }
 
