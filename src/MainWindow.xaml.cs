@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.CompilerServices;
@@ -130,16 +131,22 @@ namespace Updater
         {
             var currentFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Updater.exe");
             var args = $"-Update \"{path}\"";
-            new Process
+            try
             {
-                StartInfo =
+                new Process
                 {
-                    FileName = currentFile,
-                    Arguments = args,
-                    Verb = "runas",
-                    UseShellExecute = true
-                }
-            }.Start();
+                    StartInfo =
+                    {
+                        FileName = currentFile,
+                        Arguments = args,
+                        Verb = "runas",
+                        UseShellExecute = true
+                    }
+                }.Start();
+            }
+            catch (Win32Exception)
+            {
+            }
 
             Thread.Sleep(500);
             Close();
