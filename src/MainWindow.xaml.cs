@@ -113,7 +113,13 @@ namespace Updater
         {
             if (File.Exists(TempUpdater))
             {
-                File.Delete(TempUpdater);
+                try
+                {
+                    File.Delete(TempUpdater);
+                }
+                catch (UnauthorizedAccessException)
+                {
+                }
             }
 
             var app = Directory.EnumerateFiles(AppDomain.CurrentDomain.BaseDirectory, "*.*").FirstOrDefaultEnumerable(x =>
