@@ -62,7 +62,6 @@ namespace Updater.Json
         {
             var acc = 0;
             var isNeg = false;
-            var result = default(int);
             while (*input != '\0' && !input->IsDigit() && *input != '-')
                 input++;
 
@@ -78,9 +77,7 @@ namespace Updater.Json
                 input++;
             }
 
-            *&result = isNeg ? acc * -1 : acc;
-
-            return result;
+            return isNeg ? acc * -1 : acc;
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -92,7 +89,7 @@ namespace Updater.Json
                 return result;
 
             var e = (int)y;
-            for (int i = default; i < e; i++)
+            for (var i = 0; i < e; i++)
                 result *= x;
 
             return result;
@@ -119,7 +116,7 @@ namespace Updater.Json
                 input++;
             }
 
-            *&result = isNeg ? acc * -1 : acc;
+            result = isNeg ? acc * -1 : acc;
 
             if (*input != '\0' && *input == '.')
             {
@@ -136,11 +133,11 @@ namespace Updater.Json
 
                 if (isNeg)
                 {
-                    *&result -= acc / divider;
+                    result -= acc / divider;
                 }
                 else
                 {
-                    *&result += acc / divider;
+                    result += acc / divider;
                 }
             }
 
@@ -161,11 +158,11 @@ namespace Updater.Json
 
                 if (isNeg)
                 {
-                    *&result /= Pow(10, acc);
+                    result /= Pow(10, acc);
                 }
                 else
                 {
-                    *&result *= Pow(10, acc);
+                    result *= Pow(10, acc);
                 }
             }
 
@@ -180,8 +177,8 @@ namespace Updater.Json
             if (str.IsNullOrEmpty())
                 return null;
 
-            using (var jonParser = new JsonParser(str))
-                return jonParser.ParseValue();
+            using (var parser = new JsonParser(str))
+                return parser.ParseValue();
         }
 
         internal object ParseValue()
