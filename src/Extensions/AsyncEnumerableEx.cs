@@ -7,16 +7,16 @@ namespace Updater.Extensions
     internal static class AsyncEnumerableEx
     {
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        internal static T FirstOrDefaultEnumerable<T>(this IEnumerable<T>? source,
+        internal static T FirstOrDefaultEnumerable<T>(this IEnumerable<T> source,
             Func<T, bool> predicate)
         {
             if (source == null || predicate == null)
                 return default;
 
-            foreach (var measurement in source)
+            foreach (var item in source)
             {
-                if (predicate(measurement))
-                    return measurement;
+                if (predicate(item))
+                    return item;
             }
 
             return default;
